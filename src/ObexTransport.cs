@@ -1,0 +1,10 @@
+namespace SynergyBTLibrary
+{
+    /**
+     * The link an ObexListener listens on.
+     */
+    public enum ObexTransport
+    {
+        Bluetooth
+    }
+}
