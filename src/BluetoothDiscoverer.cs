@@ -116,6 +116,11 @@ namespace SynergyBTLibrary
                 mListener = listener;
                 mBTDevices.Clear();
 
+                if (mTimer != null)
+                {
+                    mTimer.Stop();
+                    mTimer.Dispose();
+                }
                 mTimer = new System.Timers.Timer();
                 mTimer.Enabled = true;
                 mTimer.Interval = secondsTimeout * 1000;

@@ -64,6 +64,18 @@ namespace SynergyBTLibrary.Tests
         }
 
         [Fact]
+        public void RestartedDiscoveryKeepsItsOwnTimeout()
+        {
+            BluetoothDiscoverer discoverer = new BluetoothDiscoverer();
+            Assert.Equal(0, discoverer.StartDiscovery(this, 0, 1));
+            Assert.Equal(0, discoverer.StartDiscovery(this, 0, 3));
+            Thread.Sleep(2000);
+            Assert.Null(mStatus);
+            Wait(() => mStatus != null);
+            Assert.Equal("2,1", mStatus);
+        }
+
+        [Fact]
         public void RadioNameIsKeptInTheRadio()
         {
             new BluetoothDiscoverer().RadioName = "Desk PC";
