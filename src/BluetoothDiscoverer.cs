@@ -85,7 +85,10 @@ namespace SynergyBTLibrary
                 }
 
 
-                bitmap.Save(outFileName, imageFormat);
+                using (bitmap)
+                {
+                    bitmap.Save(outFileName, imageFormat);
+                }
 
             }
             catch (Exception e)
@@ -143,6 +146,13 @@ namespace SynergyBTLibrary
         {
             try
             {
+                if (mComponent != null)
+                {
+                    mComponent.DiscoverDevicesProgress -= DiscoverProgress;
+                    mComponent.DiscoverDevicesComplete -= DiscoverCompleted;
+                    mComponent.Dispose();
+                    mClient.Close();
+                }
                 mClient = new BluetoothClient();
                 mComponent = new BluetoothComponent(mClient);
 

@@ -335,12 +335,13 @@ namespace SynergyBTLibrary
         private void receiveFile()
         {
             Trace.WriteLine("BluetoothFileTransfer receiveFile Thread IN");
-            while (mObexListener != null && mObexListener.IsListening)
+            ObexListener obexListener;
+            while ((obexListener = mObexListener) != null && obexListener.IsListening)
             {
                 HwObexReceiverContext receiverContext = null;
                 try
                 {
-                    receiverContext = mObexListener.GetHwContext();
+                    receiverContext = obexListener.GetHwContext();
                 }
                 catch (Exception e)
                 {

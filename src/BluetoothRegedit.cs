@@ -95,11 +95,14 @@ namespace SynergyBTLibrary
                 {
                     regKey = mRegistryKey.CreateSubKey(mBTRegistryPath);
                 }
-                regKey.SetValue(mKeyValueName, "0", Microsoft.Win32.RegistryValueKind.DWord);
+                using (regKey)
+                {
+                    regKey.SetValue(mKeyValueName, "0", Microsoft.Win32.RegistryValueKind.DWord);
+                }
             }
             catch (Exception e)
             {
-                Trace.TraceError("DisableBluetoothNotify BluetoothRegedit", "error:" + e.Message);
+                Trace.TraceError("DisableBluetoothNotify BluetoothRegedit error:" + e.Message);
             }
         }
 
@@ -117,7 +120,10 @@ namespace SynergyBTLibrary
                 {
                     regKey = mRegistryKey.CreateSubKey(mBTRegistryPath);
                 }
-                regKey.SetValue(mKeyValueName, "1", Microsoft.Win32.RegistryValueKind.DWord);
+                using (regKey)
+                {
+                    regKey.SetValue(mKeyValueName, "1", Microsoft.Win32.RegistryValueKind.DWord);
+                }
             }
             catch (Exception e)
             {

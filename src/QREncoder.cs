@@ -42,7 +42,10 @@ namespace SynergyBTLibrary
                     return -1;
                 }
 
-                bitmap.Save(outFileName, imageFormat);
+                using (bitmap)
+                {
+                    bitmap.Save(outFileName, imageFormat);
+                }
             }
             catch (Exception e)
             {

@@ -19,7 +19,7 @@ namespace InTheHand.Net.Bluetooth
         public BluetoothDeviceInfo[] Devices { get; private set; }
     }
 
-    public class BluetoothComponent
+    public class BluetoothComponent : System.ComponentModel.Component
     {
         public event EventHandler<DiscoverDevicesEventArgs> DiscoverDevicesProgress;
         public event EventHandler<DiscoverDevicesEventArgs> DiscoverDevicesComplete;
