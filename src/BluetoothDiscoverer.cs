@@ -63,7 +63,6 @@ namespace SynergyBTLibrary
         {
             System.Drawing.Imaging.ImageFormat imageFormat = System.Drawing.Imaging.ImageFormat.Png;
             BarcodeFormat barcodeFormat = BarcodeFormat.QR_CODE;
-            barcodeFormat = BarcodeFormat.QR_CODE;
 
             try
             {
@@ -203,8 +202,8 @@ namespace SynergyBTLibrary
                 {
                     return;
                 }
-                List<BluetoothDeviceInfo> discoverdDevices = FiltrateDevice(e.Devices);
-                foreach (BluetoothDeviceSummary device in MapBluetoothDeviceInfo2Summary(discoverdDevices))
+                List<BluetoothDeviceInfo> discoveredDevices = FiltrateDevice(e.Devices);
+                foreach (BluetoothDeviceSummary device in MapBluetoothDeviceInfo2Summary(discoveredDevices))
                 {
                     if (!mBTDevices.Contains(device))
                     {
@@ -372,8 +371,7 @@ namespace SynergyBTLibrary
             lock (mBluetoothRegedit)
             {
                 Trace.WriteLine("BTDiscoverer Pair IN ");
-                int res = 0;
-                res = DoPair(deviceSummary);
+                int res = DoPair(deviceSummary);
                 Trace.WriteLine("BTDiscoverer Pair OUT with" + res);
                 return res;
             }
