@@ -182,9 +182,9 @@ namespace SynergyBTExample
             mDone.Set();
         }
 
-        public void NotifyProgress(uint fileIndex, uint fileCount, uint precent, uint remainTimes, uint speed)
+        public void NotifyProgress(uint fileIndex, uint fileCount, uint percent, uint remainTimes, uint speed)
         {
-            Console.WriteLine("progress file " + (fileIndex + 1) + "/" + fileCount + " " + precent + "% " + remainTimes + " s left " + speed + " B/s");
+            Console.WriteLine("progress file " + (fileIndex + 1) + "/" + fileCount + " " + percent + "% " + remainTimes + " s left " + speed + " B/s");
         }
 
         public void NotifyStatus(int status)

@@ -44,9 +44,9 @@ namespace SynergyBTLibrary
             {
                 mmListener = listener;
             }
-            void IHwObexSenderContextListener.NotifyProgress(int fileIndex, int fileCount, int precent, long remainTimes, int speed)
+            void IHwObexSenderContextListener.NotifyProgress(int fileIndex, int fileCount, int percent, long remainTimes, int speed)
             {
-                mmListener.NotifyProgress((uint)fileIndex, (uint)fileCount, (uint)precent, (uint)remainTimes, (uint)speed);
+                mmListener.NotifyProgress((uint)fileIndex, (uint)fileCount, (uint)percent, (uint)remainTimes, (uint)speed);
             }
         }
 
@@ -57,15 +57,15 @@ namespace SynergyBTLibrary
             {
                 mmListener = listener;
             }
-            void IBluetoothObexReceiveListener.NotifyProgress(int fileIndex, int filecount, int precent, long remainTimes, int speed)
+            void IBluetoothObexReceiveListener.NotifyProgress(int fileIndex, int fileCount, int percent, long remainTimes, int speed)
             {
-                mmListener.NotifyProgress((uint)fileIndex, (uint)filecount, (uint)precent, (uint)remainTimes, (uint)speed);
+                mmListener.NotifyProgress((uint)fileIndex, (uint)fileCount, (uint)percent, (uint)remainTimes, (uint)speed);
             }
 
-            bool IBluetoothObexReceiveListener.OnFileReceiveStart(String remountDeviceName, int fileCount, int fileIndex, String fileName, long fileSize, out Stream fileIOStream)
+            bool IBluetoothObexReceiveListener.OnFileReceiveStart(String remoteDeviceName, int fileCount, int fileIndex, String fileName, long fileSize, out Stream fileIOStream)
             {
                 BluetoothDeviceSummary device = new BluetoothDeviceSummary();
-                device.strDevName = remountDeviceName;
+                device.strDevName = remoteDeviceName;
                 BluetoothTransFileInfo transFileInfo = new BluetoothTransFileInfo();
                 transFileInfo.fileName = fileName;
                 transFileInfo.size = (uint)fileSize;
@@ -189,7 +189,7 @@ namespace SynergyBTLibrary
         /**
          *  A new thread function to manage HwObexSenderContext.StartSend
          */
-        private void sendFile(Object mFiles)
+        private void sendFile(Object files)
         {
             Trace.WriteLine("BluetoothFileTransfer sendFile thread IN");
             HwObexSenderContext senderContext = mSenderContext;
@@ -205,7 +205,7 @@ namespace SynergyBTLibrary
                  * such as for receiver not accept connect etc.
                  */
                 HwObexSenderContextListenerImp listenerImp = new HwObexSenderContextListenerImp(mSendListener);
-                res = senderContext.StartSend(listenerImp,  new List<String>((String[])mFiles));
+                res = senderContext.StartSend(listenerImp,  new List<String>((String[])files));
                 /*
                  * To be safe, Call Disconnect here, or it should be other esle where.
                  */

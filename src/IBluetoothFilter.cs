@@ -22,7 +22,7 @@ namespace SynergyBTLibrary
          * NotifyProgress when provide file index, total file count, percentage, and speed notifyProgress.
          * NotifyStatus when file transmission done or error.
          */
-        void NotifyProgress(uint fileIndex, uint fileCount, uint precent, uint remainTimes, uint speed);
+        void NotifyProgress(uint fileIndex, uint fileCount, uint percent, uint remainTimes, uint speed);
         void NotifyStatus(int status);
     }
 

@@ -9,8 +9,8 @@ namespace SynergyBTLibrary
      */
     public interface IBluetoothObexReceiveListener
     {
-        void NotifyProgress(int fileIndex, int filecount, int precent, long remainTimes, int speed);
-        bool OnFileReceiveStart(String remountDeviceName, int fileCount, int fileIndex, String fileName, long fileSize, out Stream fileIOStream);
+        void NotifyProgress(int fileIndex, int fileCount, int percent, long remainTimes, int speed);
+        bool OnFileReceiveStart(String remoteDeviceName, int fileCount, int fileIndex, String fileName, long fileSize, out Stream fileIOStream);
         void OnFileReceiveEnd(bool isSuccess, Stream fileIOStream);
     }
 }

@@ -21,9 +21,9 @@ namespace SynergyBTLibrary.Tests
             public ManualResetEvent Gate;
             public ManualResetEvent InProgress = new ManualResetEvent(false);
 
-            public void NotifyProgress(uint fileIndex, uint fileCount, uint precent, uint remainTimes, uint speed)
+            public void NotifyProgress(uint fileIndex, uint fileCount, uint percent, uint remainTimes, uint speed)
             {
-                Progress.Add(fileIndex + "/" + fileCount + " " + precent);
+                Progress.Add(fileIndex + "/" + fileCount + " " + percent);
                 InProgress.Set();
                 if (Gate != null)
                 {
