@@ -102,8 +102,7 @@ namespace SynergyBTLibrary
             lock (this)
             {
                 mConnector = new HwObexConnector();
-                HwObexSenderContext context = mConnector.connect(address);
-                return context;
+                return mConnector.connect(address);
             }
         }
 
@@ -181,7 +180,7 @@ namespace SynergyBTLibrary
                 {
                     Trace.WriteLine("BluetoothFileTransfer Send OUT with output = " + exitType);
                 }
-                return 0;
+                return EXIT_TYPE_OK;
             }
         }
 
@@ -193,7 +192,7 @@ namespace SynergyBTLibrary
         {
             Trace.WriteLine("BluetoothFileTransfer sendFile thread IN");
             HwObexSenderContext senderContext = mSenderContext;
-            int res = 0;
+            int res = EXIT_TYPE_OK;
             if (senderContext == null)
             {
                 res = EXIT_TYPE_OBEXNOTCONNECT;
@@ -242,7 +241,7 @@ namespace SynergyBTLibrary
             {
                 Trace.WriteLine("BluetoothFileTransfer RegisterRecvListener IN");
                 mReceiveListener = pListener;
-                int res = 0;
+                int res = EXIT_TYPE_OK;
                 int max_cnt = MAX_REG_TRY_TIME;
                 while (max_cnt-- > 0)
                 {
@@ -257,7 +256,7 @@ namespace SynergyBTLibrary
                             mObexListener.Start();
                         }
                         Trace.WriteLine("BluetoothFileTransfer RegisterRecvListener OK at time = " + (MAX_REG_TRY_TIME - max_cnt));
-                        res = 0;
+                        res = EXIT_TYPE_OK;
                         break;
                     }
                     catch (Exception e)
@@ -267,7 +266,7 @@ namespace SynergyBTLibrary
                         Thread.Sleep(500);
                     }
                 }
-                if (res != 0)
+                if (res != EXIT_TYPE_OK)
                 {
                     Trace.WriteLine("BluetoothFileTransfer RegisterRecvListener OUT with output = " + res);
                     return res;
@@ -287,7 +286,7 @@ namespace SynergyBTLibrary
             lock (this)
             {
                 Trace.WriteLine("BluetoothFileTransfer UnRegisterRecvListener IN");
-                int res = 0;
+                int res = EXIT_TYPE_OK;
                 try
                 {
                     if (mObexListener == null)
@@ -329,7 +328,7 @@ namespace SynergyBTLibrary
                 {
                     receiverContext.CancelReceive();
                 }
-                return 0;
+                return EXIT_TYPE_OK;
         }
 
         private void receiveFile()
